@@ -141,18 +141,20 @@ public class ExportCommand : ExternalCommand
             var window = new PreviewWindow(
                 results, exportSettings, bounds, categoryManager, levels,
                 settings.LastScaleName, initialQuality,
-                recapture: Capture,
-                darkMode: pvDark,
-                meshCleanupEnabled: settings.MeshCleanupEnabled,
-                inflationEnabled: settings.InflationEnabled,
+                reExtractCallback: Capture,
+                isDarkTheme: pvDark,
+                initialMeshCleanupEnabled: settings.MeshCleanupEnabled,
+                initialInflationEnabled: settings.InflationEnabled,
                 nozzleDiameterMm: settings.NozzleDiameterMm,
                 wallLoopCount: settings.WallLoopCount,
-                inflationExcludedCategoryNames: settings.InflationExcludedCategories);
+                inflationExcludedCategories: settings.InflationExcludedCategories);
 
             // Closing the window in any way other than a confirmed export ends the command without
             // saving any of the choices made in it.
             if (window.ShowDialog() != true || !window.ExportConfirmed)
                 return;
+            // A quality change in the preview re-extracts with a new manager.
+            categoryManager = window.CurrentCategoryManager ?? categoryManager;
 
             // Persist the modal's settings — quality + mesh cleanup
             // are part of the same session, so we save them here
@@ -179,9 +181,10 @@ public class ExportCommand : ExternalCommand
                 : null;
             double thicknessMm = window.EffectiveMinThicknessMm;
             var excludedCategories = window.InflationExcludedCategories;
-            // Raw meshes captured by the CategoryManager, passed to the
-            // 3MF writer for the single-piece export.
-            var rawMeshes = categoryManager.GetRawMeshesDictionary();
+            // Raw meshes captured by the CategoryManager, of the enabled
+            // categories only, passed to the 3MF writer for the single-piece export.
+            var rawMeshes = categoryManager.GetRawMeshesDictionary()
+                .Where(kv => allSolids.ContainsKey(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value);
 
             // No slice definitions means the whole model goes to one file; otherwise it is cut
             // into pieces.
@@ -213,8 +216,8 @@ public class ExportCommand : ExternalCommand
                     runMeshCleanup,
                     cleanupReports,
                     thicknessMm,
-                    categoryMeshes: rawMeshes,
-                    categoryTris: null,
+                    rawMeshDict: rawMeshes,
+                    preTriangulatedMeshes: null,
                     inflationExcludedCategories: excludedCategories);
                 writeSw.Stop();
                 // The change log is saved whether or not the write succeeded.
@@ -292,8 +295,8 @@ public class ExportCommand : ExternalCommand
                         runMeshCleanup,
                         cleanupReports,
                         thicknessMm,
-                        categoryMeshes: null,
-                        categoryTris: piece.CategoryMeshes,
+                        rawMeshDict: null,
+                        preTriangulatedMeshes: piece.CategoryMeshes,
                         inflationExcludedCategories: excludedCategories))
                     {
                         successCount++;
@@ -318,7 +321,7 @@ public class ExportCommand : ExternalCommand
                     SolidCount = allSolids.Values.Sum(v => v.Count),
                     PieceCount = pieces.Count,
                     BedsNeeded = totalBeds,
-                    BooleanFailures = pieces.Sum(p => p.BooleanFailures),
+                    BooleanFailures = pieces.Sum(p => p.BooleanFailures - p.BooleanFailuresRecovered),
                     ChangeCount = categoryManager.ChangeCount,
                     Elapsed = writeSw.Elapsed,
                 };

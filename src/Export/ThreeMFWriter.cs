@@ -246,7 +246,7 @@ public static class ThreeMFWriter
             // Categories in the exclusion set get a minimum thickness of zero, so they are not
             // thickened; all the others use minThicknessMm.
             double catMinThick = inflationExcludedCategories != null &&
-                                 inflationExcludedCategories.Contains(categoryName)
+                                 (inflationExcludedCategories.Contains(categoryName) || categoryName.StartsWith("Walls: ") && inflationExcludedCategories.Contains("Walls"))
                 ? 0.0
                 : minThicknessMm;
 
@@ -340,7 +340,7 @@ public static class ThreeMFWriter
             vertices.AddRange(linkV);
 
             foreach (var t in linkT)
-                triangles.Add((t.V1 + offset, t.V2 + offset, t.V3 + offset));
+                triangles.Add((t.i0 + offset, t.i1 + offset, t.i2 + offset));
         }
 
         // 3. Pre-triangulated mesh soups
@@ -359,14 +359,14 @@ public static class ThreeMFWriter
                     // Soups are still in feet, so Z is shifted by zOffsetFeet before the
                     // conversion: with scale 1, Z = 12 ft and an offset of 10 ft give 609.6 mm,
                     // while X and Y are never shifted.
-                    double mx = v.X * feetToMm * scale;
-                    double my = v.Y * feetToMm * scale;
-                    double mz = (v.Z - zOffsetFeet) * feetToMm * scale;
+                    double mx = v.x * feetToMm * scale;
+                    double my = v.y * feetToMm * scale;
+                    double mz = (v.z - zOffsetFeet) * feetToMm * scale;
                     vertices.Add((mx, my, mz));
                 }
 
                 foreach (var t in soup.Triangles)
-                    triangles.Add((t.V1 + offset, t.V2 + offset, t.V3 + offset));
+                    triangles.Add((t.a + offset, t.b + offset, t.c + offset));
             }
         }
 
@@ -392,7 +392,7 @@ public static class ThreeMFWriter
         writer.WriteLine("      <mesh>");
         writer.WriteLine("        <vertices>");
         foreach (var (x, y, z) in vertices)
-            writer.WriteLine($"          <vertex x=\"{x:F6}\" y=\"{y:F6}\" z=\"{z:F6}\"/>");
+            writer.WriteLine(FormattableString.Invariant($"          <vertex x=\"{x:F6}\" y=\"{y:F6}\" z=\"{z:F6}\"/>"));
         writer.WriteLine("        </vertices>");
         writer.WriteLine("        <triangles>");
         foreach (var (v1, v2, v3) in triangles)

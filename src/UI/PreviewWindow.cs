@@ -167,6 +167,7 @@ namespace SyvaRio.UI
         /// </summary>
         public HashSet<string> InflationExcludedCategories => new(_inflationExcluded);
         public Quality SelectedQuality => _currentQuality;
+        public CategoryManager? CurrentCategoryManager => _categoryMgr;
         public bool MeshCleanupEnabled => MeshCleanupCheckBox?.IsChecked == true;
 
         /// <summary>
@@ -1153,6 +1154,7 @@ namespace SyvaRio.UI
 
             LoadingOverlay.Visibility = Visibility.Collapsed;
             ExportBtn.IsEnabled = true;
+            UpdateSlicePlaneVisuals();
             UpdateBedOutline();
             // ZoomExtents fits the camera to everything in the viewport, including the bed outline
             // added just before.
@@ -1229,7 +1231,7 @@ namespace SyvaRio.UI
                     // and recovered meshes are drawn.
                     var visual = ViewportHelper.CreateCategoryVisual(
                         catName, solids, _scaleFactor, _minZ, _midX, _midY,
-                        rawMeshes: null, recoveredMeshes: meshes);
+                        rawMeshes: null, triangleSoups: meshes);
 
                     if (visual != null)
                     {
@@ -1351,7 +1353,7 @@ namespace SyvaRio.UI
                 // Categories with no solids, such as mesh-only ones, and excluded categories are
                 // skipped, so raw meshes are never analysed here.
                 if (solids == null || solids.Count == 0) continue;
-                if (_inflationExcluded.Contains(catName)) continue;
+                if (_inflationExcluded.Contains(catName) || catName.StartsWith("Walls: ") && _inflationExcluded.Contains("Walls")) continue;
 
                 // The scale and the feet-to-millimetre factor are passed so thicknesses are
                 // compared in printed millimetres. Each returned record carries an original
@@ -1528,7 +1530,7 @@ namespace SyvaRio.UI
                 // _levels and the combo items are index-aligned because PopulateLevelDropdown adds
                 // one item per level in order.
                 var (name, z) = _levels[LevelCombo.SelectedIndex];
-                var def = SlicePlanner.CreateSliceFromLevel(name, z, junctionLipHeightMm: 4.0, jointMode: GetSelectedJointMode());
+                var def = SlicePlanner.CreateSliceFromLevel(name, z, offsetFeet: 4.0, joint: GetSelectedJointMode());
                 AddSlice(def);
             }
             else
@@ -1539,7 +1541,7 @@ namespace SyvaRio.UI
                 var match = _levels.FirstOrDefault(l => l.Name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
                 if (match.Name != null)
                 {
-                    var def = SlicePlanner.CreateSliceFromLevel(match.Name, match.Z, junctionLipHeightMm: 4.0, jointMode: GetSelectedJointMode());
+                    var def = SlicePlanner.CreateSliceFromLevel(match.Name, match.Z, offsetFeet: 4.0, joint: GetSelectedJointMode());
                     AddSlice(def);
                 }
                 else if (double.TryParse(text, out double height))

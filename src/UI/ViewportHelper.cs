@@ -10,6 +10,8 @@ using SyvaRio.Export;
 using Autodesk.Revit.DB;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
+using Color = System.Windows.Media.Color;
+using Material = System.Windows.Media.Media3D.Material;
 
 namespace SyvaRio.UI;
 

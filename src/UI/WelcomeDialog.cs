@@ -111,7 +111,7 @@ internal static class WelcomeDialog
         try
         {
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
-                "https://buymeacoffee.com/examplemaker")
+                SyvaRio.Core.Branding.DonateUrl)
             { UseShellExecute = true });
         }
         catch { /* No default browser — silently swallow */ }
