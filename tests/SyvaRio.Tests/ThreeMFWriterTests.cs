@@ -20,8 +20,7 @@ public class ThreeMFWriterTests : IDisposable
     /// <summary>A document whose active 3D view shows the given elements.</summary>
     internal static Document Doc(params Element[] elements)
     {
-        var doc = new Document("Tower.rvt");
-        doc.ActiveView = doc.Add(new View3D());
+        var doc = Scene.New();
         foreach (var e in elements) doc.Add(e);
         return doc;
     }
@@ -29,8 +28,7 @@ public class ThreeMFWriterTests : IDisposable
     /// <summary>The capture as ExportCommand runs it.</summary>
     internal static (ExportResults Results, CategoryManager Manager, BoundingBoxXYZ Bounds) Capture(Document doc)
     {
-        var results = new ExportResults();
-        GeometryExtractor.ProcessVisibleElements(doc, (View3D)doc.ActiveView!, results, new ProcessingStats());
+        var (results, _) = Scene.Capture(doc);
         return (results, new CategoryManager(results.TrackedElements, Path.GetFileNameWithoutExtension(doc.Title)),
             BoundsCalculator.CalculateModelBounds(results)!);
     }
