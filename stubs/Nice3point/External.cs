@@ -1,5 +1,6 @@
 // Stand-in for the Nice3point Revit toolkit (Nice3point.Revit.Toolkit.External): base classes that bind an
 // add-in's application and commands to Revit's IExternalApplication and IExternalCommand.
+using System.Reflection;
 using Autodesk.Revit.UI;
 
 namespace Nice3point.Revit.Toolkit.External;
@@ -29,7 +30,17 @@ public abstract class ExternalCommand : IExternalCommand
     Result IExternalCommand.Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
     {
         Application = commandData.Application;
-        Execute();
+        // While the command runs, an assembly asked for by name (as WPF does for a XAML namespace) is taken
+        // from the add-in's own folder when it isn't loaded yet.
+        var folder = Path.GetDirectoryName(GetType().Assembly.Location)!;
+        ResolveEventHandler resolve = (_, args) =>
+        {
+            var path = Path.Combine(folder, new AssemblyName(args.Name).Name + ".dll");
+            return File.Exists(path) ? Assembly.LoadFrom(path) : null;
+        };
+        AppDomain.CurrentDomain.AssemblyResolve += resolve;
+        try { Execute(); }
+        finally { AppDomain.CurrentDomain.AssemblyResolve -= resolve; }
         return Result.Succeeded;
     }
 }
