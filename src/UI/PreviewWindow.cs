@@ -1134,6 +1134,8 @@ namespace SyvaRio.UI
                 ChangeCountText.Text = $"{_categoryMgr.ChangeCount} change(s) logged";
                 ChangeCountText.Visibility = Visibility.Visible;
             }
+            else
+                ChangeCountText.Visibility = Visibility.Collapsed;
 
             // Runs on the full groups, including disabled categories, and only adds warnings.
             AnalyzePrintability(groups);
