@@ -32,7 +32,7 @@ public class JointTests
     }
 
     [Fact]
-    public void Perimeter_joint_gives_two_padded_halves_and_three_pins_with_larger_sockets()
+    public void PerimeterJointGivesTwoPaddedHalvesAndThreePinsWithLargerSockets()
     {
         var (lower, upper, pins) = CastellatedGenerator.CreateClippers(Bounds(10, 6), Slice(JointMode.Perimeter), Scale);
 
@@ -54,7 +54,7 @@ public class JointTests
     [InlineData(JointMode.None, "")]
     [InlineData(JointMode.Grid, "0,0 0,2 2,0 2,2 4,0 4,2")]
     [InlineData(JointMode.Both, "0,0 4,0 3,2 0,2 2,0 2,2 4,2")]
-    public void Each_joint_mode_lays_out_its_pins(JointMode mode, string layout)
+    public void EachJointModeLaysOutItsPins(JointMode mode, string layout)
     {
         var (lower, upper, pins) = CastellatedGenerator.CreateClippers(Bounds(5, 3), Slice(mode), Scale);
 
@@ -64,7 +64,7 @@ public class JointTests
     }
 
     [Fact]
-    public void A_pin_overlaps_a_box_only_when_their_footprints_share_area()
+    public void APinOverlapsABoxOnlyWhenTheirFootprintsShareArea()
     {
         var pin = new CastellatedGenerator.PinDef { X = 2, Y = 2, Width = 1 };
 

@@ -23,7 +23,7 @@ public class SlicingTests
     }) / 6;
 
     [Fact]
-    public void Wall_cut_four_feet_above_the_lowest_level_gives_two_floors()
+    public void WallCutFourFeetAboveTheLowestLevelGivesTwoFloors()
     {
         var doc = ThreeMFWriterTests.Doc(
             new Level { Name = "Level 2", Elevation = 10 },
@@ -53,7 +53,7 @@ public class SlicingTests
     }
 
     [Fact]
-    public void Height_cuts_are_sorted_and_a_solid_inside_one_band_stays_whole()
+    public void HeightCutsAreSortedAndASolidInsideOneBandStaysWhole()
     {
         var slab = TestModel.Box(0, 0, 0, 10, 10, 3);
         var wall = TestModel.Box(0, 0, 0, 10, 1, 10);
@@ -77,7 +77,7 @@ public class SlicingTests
     }
 
     [Fact]
-    public void Stairs_whose_boolean_cut_fails_fall_back_to_mesh_soups_while_walls_stay_uncut()
+    public void StairsWhoseBooleanCutFailsFallBackToMeshSoupsWhileWallsStayUncut()
     {
         // Bounds far from the solids: the clipping box misses them, so every Boolean cut comes back empty.
         var wall = TestModel.Box(0, 0, 0, 4, 1, 10);
@@ -105,7 +105,7 @@ public class SlicingTests
     }
 
     [Fact]
-    public void SliceByZRange_gives_a_closed_slab_capped_at_both_cuts()
+    public void SliceByZRangeGivesAClosedSlabCappedAtBothCuts()
     {
         var mesh = MeshSlicer.TriangulateSolidToMesh(TestModel.Box(0, 0, 0, 2, 3, 10));
 
@@ -130,7 +130,7 @@ public class SlicingTests
     }
 
     [Fact]
-    public void AssignBeds_packs_pieces_side_by_side_and_gives_a_too_tall_piece_a_bed_of_its_own()
+    public void AssignBedsPacksPiecesSideBySideAndGivesATooTallPieceABedOfItsOwn()
     {
         // At this scale one foot prints as one millimetre: each piece is 120 mm wide.
         var bounds = new BoundingBoxXYZ { Min = new XYZ(0, 0, 0), Max = new XYZ(120, 50, 320) };

@@ -63,7 +63,7 @@ public class ThreeMFWriterTests : IDisposable
         Assert.Contains(o.V, v => Math.Abs(v[0] - x) < 1e-4 && Math.Abs(v[1] - y) < 1e-4 && Math.Abs(v[2] - z) < 1e-4);
 
     [Fact]
-    public void Captured_model_exports_one_coloured_object_per_category_in_scaled_millimetres_from_the_bottom()
+    public void CapturedModelExportsOneColouredObjectPerCategoryInScaledMillimetresFromTheBottom()
     {
         var doc = Doc(
             new Wall { Category = TestModel.Cat(BuiltInCategory.OST_Walls), WallType = new WallType { Name = "Generic" },
@@ -92,7 +92,7 @@ public class ThreeMFWriterTests : IDisposable
     }
 
     [Fact]
-    public void A_sliced_piece_exports_its_solids_and_mesh_soups_from_its_own_bottom()
+    public void ASlicedPieceExportsItsSolidsAndMeshSoupsFromItsOwnBottom()
     {
         var piece = new SlicedPiece { Name = "Floor 2", BottomElevationFeet = 4, TopElevationFeet = 10 };
         piece.AddSolid("Walls: Generic", TestModel.Box(0, 0, 4, 10, 1, 10));
@@ -114,7 +114,7 @@ public class ThreeMFWriterTests : IDisposable
     }
 
     [Fact]
-    public void Vertices_are_written_with_a_decimal_point_under_a_comma_culture()
+    public void VerticesAreWrittenWithADecimalPointUnderACommaCulture()
     {
         var saved = CultureInfo.CurrentCulture;
         try
@@ -137,7 +137,7 @@ public class ThreeMFWriterTests : IDisposable
     [InlineData("Walls: Generic", "Floors", 5.0)]
     [InlineData("Floors", "Floors", 3.048)]
     [InlineData("Walls: Generic", "Walls", 3.048)]
-    public void Inflation_thickens_a_thin_solid_unless_its_category_is_excluded(string category, string excluded, double thicknessMm)
+    public void InflationThickensAThinSolidUnlessItsCategoryIsExcluded(string category, string excluded, double thicknessMm)
     {
         var plate = new Dictionary<string, List<Solid>> { [category] = new() { TestModel.Box(0, 0, 0, 10, 10, 0.01) } };
 
@@ -148,7 +148,7 @@ public class ThreeMFWriterTests : IDisposable
     }
 
     [Fact]
-    public void Mesh_cleanup_welds_each_object_and_reports_its_counts()
+    public void MeshCleanupWeldsEachObjectAndReportsItsCounts()
     {
         var reports = new List<MeshCleaner.Report>();
         var solids = new Dictionary<string, List<Solid>>
@@ -171,7 +171,7 @@ public class ThreeMFWriterTests : IDisposable
     }
 
     [Fact]
-    public void MeshCleaner_welds_repeated_vertices_drops_a_degenerate_triangle_and_compacts()
+    public void MeshCleanerWeldsRepeatedVerticesDropsADegenerateTriangleAndCompacts()
     {
         var vertices = new List<(double, double, double)> { (0, 0, 0), (1, 0, 0), (0, 1, 0), (1, 0, 0), (1, 1, 0), (0, 1, 0) };
         var triangles = new List<(int, int, int)> { (0, 1, 2), (3, 4, 5), (0, 1, 3) };
@@ -185,7 +185,7 @@ public class ThreeMFWriterTests : IDisposable
     }
 
     [Fact]
-    public void Export_to_an_unwritable_path_returns_false()
+    public void ExportToAnUnwritablePathReturnsFalse()
     {
         string path = Path.Combine(dir, "missing", "out.3mf");
 
