@@ -29,11 +29,11 @@ public static class BoundsCalculator
                 double stepU = (uvBounds.Max.U - uvBounds.Min.U) / 10.0;
                 double stepV = (uvBounds.Max.V - uvBounds.Min.V) / 10.0;
 
-                for (double u = uvBounds.Min.U; u <= uvBounds.Max.U; u += stepU)
+                for (int i = 0; i <= 10; i++)
                 {
-                    for (double v = uvBounds.Min.V; v <= uvBounds.Max.V; v += stepV)
+                    for (int j = 0; j <= 10; j++)
                     {
-                        XYZ point = face.Evaluate(new UV(u, v));
+                        XYZ point = face.Evaluate(new UV(uvBounds.Min.U + i * stepU, uvBounds.Min.V + j * stepV));
                         minX = Math.Min(minX, point.X);
                         minY = Math.Min(minY, point.Y);
                         minZ = Math.Min(minZ, point.Z);

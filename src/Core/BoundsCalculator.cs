@@ -41,10 +41,11 @@ public static class BoundsCalculator
                 // evaluated points.
                 double stepV = (uvBounds.Max.V - uvBounds.Min.V) / 10;
 
-                for (double u = uvBounds.Min.U; u <= uvBounds.Max.U; u += stepU)
-                for (double v = uvBounds.Min.V; v <= uvBounds.Max.V; v += stepV)
+                // Counting steps rather than adding them up keeps the last sample on the far edge.
+                for (int i = 0; i <= 10; i++)
+                for (int j = 0; j <= 10; j++)
                 {
-                    XYZ point = face.Evaluate(new UV(u, v));
+                    XYZ point = face.Evaluate(new UV(uvBounds.Min.U + i * stepU, uvBounds.Min.V + j * stepV));
                     minX = Math.Min(minX, point.X);
                     minY = Math.Min(minY, point.Y);
                     minZ = Math.Min(minZ, point.Z);

@@ -32,6 +32,19 @@ public class BoundsAndScaleTests
         Assert.Equal("1\" = 10'-0\"  ·  259×103×33mm  ·  ✓ Fits", scales[2].DisplayText);
     }
 
+    [Fact]
+    public void BoundsReachTheFarEdgeOfEveryFace()
+    {
+        // A hip roof 2 ft square and 5.1 ft high: each slope starts at a corner with the apex second, so the
+        // apex lies at the far end of every slope's UV range.
+        XYZ a = new(0, 0, 0), b = new(2, 0, 0), c = new(2, 2, 0), d = new(0, 2, 0), top = new(1, 1, 5.1);
+        var results = new SyvaRio.Models.ExportResults();
+        results.Roofs.Add(new Solid(new[] { new Face(new[] { a, d, c, b }), new Face(new[] { b, top, a }),
+            new Face(new[] { c, top, b }), new Face(new[] { d, top, c }), new Face(new[] { a, top, d }) }));
+
+        Near(2, 2, 5.1, BoundsCalculator.CalculateModelBounds(results)!.Max);
+    }
+
     [Theory]
     [InlineData(100, 10, 10, true)]    // 317.5 mm wide on a bed of exactly 317.5
     [InlineData(100.1, 10, 10, false)] // too wide
