@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Text.RegularExpressions;
 using SyvaRio.Models;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
@@ -51,6 +52,7 @@ public static class GeometryExtractor
         catch (Exception ex)
         {
             Debug.WriteLine($"Failed to create section box clipper: {ex.Message}");
+            stats.Errors.Add($"Section box: {ex.Message}");
         }
 
         foreach (Element element in collector)
@@ -299,8 +301,8 @@ public static class GeometryExtractor
             // Appliance detection
             bool isApplianceByFamily = famLower.Contains("washer") || famLower.Contains("dryer") ||
                 famLower.Contains("dishwasher") || famLower.Contains("refrigerator") ||
-                famLower.Contains("fridge") || famLower.Contains("oven") ||
-                famLower.Contains("range") || famLower.Contains("microwave") ||
+                famLower.Contains("fridge") || Regex.IsMatch(famLower, "(?<![a-z])oven") ||
+                Regex.IsMatch(famLower, "(?<![a-z])range") || famLower.Contains("microwave") ||
                 famLower.Contains("appliance") || famLower.Contains("stove") ||
                 famLower.Contains("cooktop") || famLower.Contains("freezer");
 
@@ -312,13 +314,13 @@ public static class GeometryExtractor
             // Track solids per target list for TrackedElement registration
             var solidsByCategory = new Dictionary<string, List<Solid>>();
 
+            // Top-level solids are routed as they are; instances are walked through every nested level.
+            static IEnumerable<GeometryObject> Flatten(GeometryObject obj) =>
+                obj is GeometryInstance gi && gi.GetInstanceGeometry() is GeometryElement g ? g.SelectMany(Flatten) : new[] { obj };
+
             foreach (GeometryObject topObj in geomElem)
             {
-                if (topObj is not GeometryInstance instance) continue;
-                GeometryElement instGeom = instance.GetInstanceGeometry();
-                if (instGeom == null) continue;
-
-                foreach (GeometryObject geomObj in instGeom)
+                foreach (GeometryObject geomObj in Flatten(topObj))
                 {
                     if (geomObj is not Solid solid || solid.Volume <= 0.0001) continue;
 

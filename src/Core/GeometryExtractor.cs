@@ -11,6 +11,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using SyvaRio.Models;
 
@@ -44,8 +45,8 @@ namespace SyvaRio.Core
             // Stays null when no section box is active or building it fails, and then handlers
             // keep solids unclipped.
             Solid? clipperSolid = null;
-            // Any exception while reading or converting the section box is swallowed, so
-            // extraction still goes ahead without clipping.
+            // Any exception while reading or converting the section box is logged in stats.Errors,
+            // and extraction still goes ahead without clipping.
             try
             {
                 if (view3D.IsSectionBoxActive)
@@ -61,7 +62,7 @@ namespace SyvaRio.Core
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex) { stats.Errors.Add($"Section box: {ex.Message}"); }
 
             foreach (Element element in collector)
             {
@@ -495,11 +496,12 @@ namespace SyvaRio.Core
                 string familyName = fi.Symbol?.Family?.Name?.ToLower() ?? "";
                 string typeName = fi.Symbol?.Name?.ToLower() ?? "";
                 bool isStorefront = familyName.Contains("storefront") || familyName.Contains("curtain");
-                // Appliances are recognised from the family name only, by plain substring match.
+                // Appliances are recognised from the family name only, by substring match; oven and
+                // range must start a word, so Woven Rug or Flower Arrangement are not appliances.
                 bool isAppliance = familyName.Contains("washer") || familyName.Contains("dryer") ||
                     familyName.Contains("dishwasher") || familyName.Contains("refrigerator") ||
-                    familyName.Contains("fridge") || familyName.Contains("oven") ||
-                    familyName.Contains("range") || familyName.Contains("microwave") ||
+                    familyName.Contains("fridge") || Regex.IsMatch(familyName, "(?<![a-z])oven") ||
+                    Regex.IsMatch(familyName, "(?<![a-z])range") || familyName.Contains("microwave") ||
                     familyName.Contains("appliance") || familyName.Contains("stove") ||
                     familyName.Contains("cooktop") || familyName.Contains("freezer");
                 // Trim is recognised from family or type name.
@@ -564,27 +566,25 @@ namespace SyvaRio.Core
                     }
                 }
 
-                // Only top-level solids and solids one GeometryInstance level down are routed;
-                // deeper nested instances are not walked here.
-                foreach (GeometryObject go in geomElem)
+                // Top-level solids and the solids of every nested GeometryInstance level are
+                // routed, so nested families are kept.
+                void RouteGeometry(GeometryElement level)
                 {
-                    if (go is Solid solid)
+                    foreach (GeometryObject go in level)
                     {
-                        RouteSolid(solid);
-                    }
-                    else if (go is GeometryInstance instance)
-                    {
-                        GeometryElement? instanceGeom = instance.GetInstanceGeometry();
-                        if (instanceGeom != null)
+                        if (go is Solid solid)
                         {
-                            foreach (GeometryObject subGo in instanceGeom)
-                            {
-                                if (subGo is Solid subSolid)
-                                    RouteSolid(subSolid);
-                            }
+                            RouteSolid(solid);
+                        }
+                        else if (go is GeometryInstance instance)
+                        {
+                            GeometryElement? instanceGeom = instance.GetInstanceGeometry();
+                            if (instanceGeom != null)
+                                RouteGeometry(instanceGeom);
                         }
                     }
                 }
+                RouteGeometry(geomElem);
 
                 // Track each category's solids
                 foreach (var kvp in solidsByCategory)

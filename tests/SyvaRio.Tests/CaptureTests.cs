@@ -163,6 +163,20 @@ public class CaptureTests
     }
 
     [Fact]
+    public void FamilyInstanceKeepsTopLevelAndNestedSolids()
+    {
+        var doc = Scene.New();
+        var chair = new GeometryInstance(TestModel.Geometry(TestModel.Box(0, 0, 0, 1, 1, 2)), Transform.CreateTranslation(new XYZ(5, 0, 0)));
+        Scene.Family(doc, OST_Furniture, "Table Set", "A", TestModel.Box(0, 0, 0, 4, 4, 3),
+            new GeometryInstance(TestModel.Geometry(chair), Transform.CreateTranslation(new XYZ(0, 5, 0))));
+
+        var (r, _) = Scene.Capture(doc);
+
+        Assert.Equal(new[] { 48.0, 2.0 }, r.Furniture.Select(x => Math.Round(x.Volume, 6)));
+        Assert.Equal(2, Assert.Single(r.TrackedElements).Solids.Count);
+    }
+
+    [Fact]
     public void CurtainSystemSplitsByMaterialAndOtherElementsByCategory()
     {
         var doc = Scene.New();
