@@ -127,9 +127,10 @@ public static class CategoryPalette
 
         if (categoryName.StartsWith("Walls:") || categoryName == "Walls")
         {
-            // string.GetHashCode is randomised per process in .NET, so a wall's slot can differ
-            // between runs; the result falls in 1 to 16 and can equal a standard slot.
-            int idx = Math.Abs(categoryName.GetHashCode()) % 16;
+            // A hash of the characters, not string.GetHashCode, which is randomised per process,
+            // so a wall type keeps its slot between runs; it falls in 1 to 16 and can equal a
+            // standard slot.
+            int idx = (int)(categoryName.Aggregate(0u, (h, ch) => h * 31 + ch) % 16);
             return Math.Max(1, idx + 1);
         }
 

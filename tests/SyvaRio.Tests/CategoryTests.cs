@@ -110,7 +110,7 @@ public class CategoryTests
         Assert.Equal((1, 4, 13, 17, 16, 16), (CategoryPalette.GetExtruderSlot("Floors"), CategoryPalette.GetExtruderSlot("Doors"),
             CategoryPalette.GetExtruderSlot("Windows_Glass"), CategoryPalette.GetExtruderSlot("Masses"),
             CategoryPalette.GetExtruderSlot("Windows"), CategoryPalette.GetExtruderSlot("Other")));
-        Assert.InRange(CategoryPalette.GetExtruderSlot("Walls: Brick"), 1, 16);
-        Assert.InRange(CategoryPalette.GetExtruderSlot("Walls"), 1, 16);
+        // The same in every run.
+        Assert.Equal((3, 10), (CategoryPalette.GetExtruderSlot("Walls: Brick"), CategoryPalette.GetExtruderSlot("Walls")));
     }
 }
