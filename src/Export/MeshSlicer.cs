@@ -97,15 +97,15 @@ namespace SyvaRio.Export
                     new Vector3d(0, 0, zTopFeet),
                     new Vector3d(0, 0, 1));
                 if (!cutTop.Cut()) return null;
-                // FillHoles caps the opening left by the cut. A failure is swallowed, so a slab
-                // can come back with an open cut face.
-                try { cutTop.FillHoles(-1); } catch(Exception) { }
+                // FillHoles caps the opening left by the cut. A failure returns null, so no slab
+                // comes back with an open cut face.
+                try { if (!cutTop.FillHoles(-1)) return null; } catch(Exception) { return null; }
 
                 var cutBot = new MeshPlaneCut(cutMesh,
                     new Vector3d(0, 0, zBotFeet),
                     new Vector3d(0, 0, -1));
                 if (!cutBot.Cut()) return null;
-                try { cutBot.FillHoles(-1); } catch(Exception) { }
+                try { if (!cutBot.FillHoles(-1)) return null; } catch(Exception) { return null; }
 
                 // A range that misses the mesh leaves no triangles, and the method returns null.
                 if (cutMesh.TriangleCount == 0) return null;

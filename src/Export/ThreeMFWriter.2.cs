@@ -193,7 +193,7 @@ public static class ThreeMFWriter
         var (vertices, triangles) = MeshConverter.TriangulateSolids(solids, scale, feetToMm);
         if (vertices.Count == 0) return;
 
-        writer.WriteLine($"    <object id=\"{currentObjectId}\" type=\"model\" name=\"{categoryName}\">");
+        writer.WriteLine($"    <object id=\"{currentObjectId}\" type=\"model\" name=\"{System.Security.SecurityElement.Escape(categoryName)}\">");
         writer.WriteLine("      <mesh>");
         writer.WriteLine("        <vertices>");
 
