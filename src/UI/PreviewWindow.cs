@@ -340,6 +340,8 @@ namespace SyvaRio.UI
         /// Quality_Changed ignores selections.
         /// </summary>
         private bool _initialLoadComplete;
+        /// <summary>Raised by each RebuildViewport; an older rebuild that sees it changed stops.</summary>
+        private int _rebuildGeneration;
         private bool _suppressQualityEvent;
         private bool _isDarkTheme;
         private bool _warningsExpanded;
@@ -781,11 +783,12 @@ namespace SyvaRio.UI
         /// Unlike a printer change, a scale change rebuilds the whole viewport, since every visual
         /// is generated at _scaleFactor.
         /// </summary>
-        private void Scale_Changed(object sender, SelectionChangedEventArgs e)
+        private async void Scale_Changed(object sender, SelectionChangedEventArgs e)
         {
             if (_suppressScaleEvent || ScaleCombo.SelectedIndex < 0) return;
             ApplySelectedScale();
-            RebuildViewport();
+            try { await RebuildViewport(); }
+            catch (Exception ex) { ShowRebuildFailure("Scale change", ex); }
         }
 
         /// <summary>
@@ -859,7 +862,7 @@ namespace SyvaRio.UI
         /// Empty input only hides any earlier error. Invalid input shows an error; in both cases
         /// the current scale is kept.
         /// </summary>
-        private void ApplyCustomScale()
+        private async void ApplyCustomScale()
         {
             var text = CustomScaleBox.Text?.Trim();
             if (string.IsNullOrEmpty(text))
@@ -916,7 +919,8 @@ namespace SyvaRio.UI
 
             ShowCustomScaleError(null);
             ApplySelectedScale();
-            RebuildViewport();
+            try { await RebuildViewport(); }
+            catch (Exception ex) { ShowRebuildFailure("Scale change", ex); }
         }
 
         private void ShowCustomScaleError(string message)
@@ -1000,6 +1004,7 @@ namespace SyvaRio.UI
 
         private async System.Threading.Tasks.Task RebuildViewport()
         {
+            int generation = ++_rebuildGeneration;
             // Everything from the previous build is detached first: whole-category visuals,
             // per-piece containers and display rows. Names in _disabledCategories are kept.
             foreach (var kvp in _categoryVisuals)
@@ -1054,6 +1059,8 @@ namespace SyvaRio.UI
                 // fast machines all rows snap from Wait → Done within a few ms
                 // of each other and the user never sees the Progress state.
                 await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Render);
+                // A rebuild started meanwhile has cleared this one's visuals and draws its own.
+                if (generation != _rebuildGeneration) return;
 
                 try
                 {
@@ -1847,7 +1854,7 @@ namespace SyvaRio.UI
                         }
                         await RebuildViewport();
                     }
-                    catch (Exception) { }
+                    catch (Exception ex) { ShowRebuildFailure("Moving to " + dst, ex); }
                 };
                 menu.Items.Add(mi);
             }
@@ -1944,6 +1951,17 @@ namespace SyvaRio.UI
         }
 
         // ------- Warnings card -------
+
+        /// <summary>
+        /// A failed move or scale change is shown as a warning, and the overlay and Export are
+        /// restored, as RebuildViewport does at its end.
+        /// </summary>
+        private void ShowRebuildFailure(string what, Exception ex)
+        {
+            AddWarning($"{what} failed: {ex.Message}");
+            LoadingOverlay.Visibility = Visibility.Collapsed;
+            ExportBtn.IsEnabled = true;
+        }
 
         private void AddWarning(string message)
         {

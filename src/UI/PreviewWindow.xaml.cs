@@ -63,6 +63,7 @@ namespace SyvaRio.UI
         private string _scaleName;
         private List<ScaleDefinition> _scaleOptions;
         private bool _suppressScaleEvent;
+        private int _rebuildGeneration; // an older rebuild that sees it changed stops
         private ModelVisual3D _bedOutlineVisual;
 
         public List<SliceDefinition> SliceDefinitions => 
@@ -174,12 +175,18 @@ namespace SyvaRio.UI
             ApplySelectedScale();
         }
 
-        private void Scale_Changed(object sender, SelectionChangedEventArgs e)
+        private async void Scale_Changed(object sender, SelectionChangedEventArgs e)
         {
             if (_suppressScaleEvent || ScaleCombo.SelectedIndex < 0) return;
             ApplySelectedScale();
             // Rebuild viewport with new scale
-            RebuildViewport();
+            try { await RebuildViewport(); }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Debug.WriteLine($"Scale change failed: {ex.Message}");
+                LoadingOverlay.Visibility = Visibility.Collapsed;
+                ExportBtn.IsEnabled = true;
+            }
         }
 
         private void ApplySelectedScale()
@@ -203,6 +210,7 @@ namespace SyvaRio.UI
 
         private async System.Threading.Tasks.Task RebuildViewport()
         {
+            int generation = ++_rebuildGeneration;
             // Clear old visuals
             foreach (var v in _categoryVisuals.Values)
                 Viewport.Children.Remove(v);
@@ -226,6 +234,7 @@ namespace SyvaRio.UI
                 processed++;
                 LoadingStatusText.Text = $"Processing {catName}... ({processed}/{totalCats})";
                 await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Render); // force repaint
+                if (generation != _rebuildGeneration) return; // a newer rebuild took over
 
                 try
                 {
@@ -286,8 +295,9 @@ namespace SyvaRio.UI
             LoadingOverlay.Visibility = Visibility.Collapsed;
             ExportBtn.IsEnabled = true;
 
-            // Draw bed outline (in-viewport, persistent)
+            // Draw bed outline (in-viewport, persistent) and the slice planes at the current scale
             UpdateBedOutline();
+            UpdateSlicePlaneVisuals();
 
             Viewport.ZoomExtents(0);
         }
@@ -608,6 +618,8 @@ namespace SyvaRio.UI
                     catch (Exception ex)
                     {
                         System.Diagnostics.Debug.WriteLine($"Move failed: {ex.Message}");
+                        LoadingOverlay.Visibility = Visibility.Collapsed;
+                        ExportBtn.IsEnabled = true;
                     }
                 };
 
