@@ -99,13 +99,13 @@ namespace SyvaRio.Export
                 if (!cutTop.Cut()) return null;
                 // FillHoles caps the opening left by the cut. A failure returns null, so no slab
                 // comes back with an open cut face.
-                try { if (!cutTop.FillHoles(-1)) return null; } catch(Exception) { return null; }
+                if (!cutTop.FillHoles(-1)) return null;
 
                 var cutBot = new MeshPlaneCut(cutMesh,
                     new Vector3d(0, 0, zBotFeet),
                     new Vector3d(0, 0, -1));
                 if (!cutBot.Cut()) return null;
-                try { if (!cutBot.FillHoles(-1)) return null; } catch(Exception) { return null; }
+                if (!cutBot.FillHoles(-1)) return null;
 
                 // A range that misses the mesh leaves no triangles, and the method returns null.
                 if (cutMesh.TriangleCount == 0) return null;
