@@ -131,10 +131,10 @@ public class ExportCommand : ExternalCommand
                 exportSettings.PrinterName = settings.LastPrinterName!;
 
             // Light mode is the fallback when the theme query throws.
-            bool pvDark = false;
+            bool isDarkTheme = false;
             try
             {
-                pvDark = Autodesk.Revit.UI.UIThemeManager.CurrentTheme == Autodesk.Revit.UI.UITheme.Dark;
+                isDarkTheme = Autodesk.Revit.UI.UIThemeManager.CurrentTheme == Autodesk.Revit.UI.UITheme.Dark;
             }
             catch { /* defensive — theme manager might not be available */ }
 
@@ -142,7 +142,7 @@ public class ExportCommand : ExternalCommand
                 results, exportSettings, bounds, categoryManager, levels,
                 settings.LastScaleName, initialQuality,
                 reExtractCallback: Capture,
-                isDarkTheme: pvDark,
+                isDarkTheme: isDarkTheme,
                 initialMeshCleanupEnabled: settings.MeshCleanupEnabled,
                 initialInflationEnabled: settings.InflationEnabled,
                 nozzleDiameterMm: settings.NozzleDiameterMm,

@@ -589,13 +589,13 @@ namespace SyvaRio.Core
                 // Track each category's solids
                 foreach (var kvp in solidsByCategory)
                 {
-                    string cat2 = kvp.Key;
+                    string categoryName = kvp.Key;
                     List<Solid> solidList = kvp.Value;
                     // The label comes from the category string: Windows_Glass and Door_Glass give
                     // Glass, Windows_Frames gives Frame, and Doors or Appliances give null.
-                    string? mat = cat2.Contains("Glass") ? "Glass" :
-                                  cat2.Contains("Frame") ? "Frame" : null;
-                    TrackElement(fi, cat2, mat, solidList, results);
+                    string? mat = categoryName.Contains("Glass") ? "Glass" :
+                                  categoryName.Contains("Frame") ? "Frame" : null;
+                    TrackElement(fi, categoryName, mat, solidList, results);
                 }
             }
             catch (Exception ex)

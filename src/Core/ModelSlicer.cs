@@ -119,17 +119,17 @@ public static class ModelSlicer
 
                 for (int pieceIdx = 0; pieceIdx < pieceCount; pieceIdx++)
                 {
-                    double piecBottomZ = sortedElevations[pieceIdx];
-                    double piecTopZ = sortedElevations[pieceIdx + 1];
+                    double pieceBottomZ = sortedElevations[pieceIdx];
+                    double pieceTopZ = sortedElevations[pieceIdx + 1];
 
                     // Skip pieces the solid doesn't overlap vertically
-                    if (solidTopZ <= piecBottomZ) continue;  // solid entirely below this piece
+                    if (solidTopZ <= pieceBottomZ) continue;  // solid entirely below this piece
                     // Touching counts as no overlap: a solid whose top equals a band's bottom goes
                     // only to the lower band.
-                    if (solidBottomZ >= piecTopZ) continue; // solid entirely above this piece
+                    if (solidBottomZ >= pieceTopZ) continue; // solid entirely above this piece
 
                     // Fully contained: assign directly
-                    if (solidBottomZ >= piecBottomZ && solidTopZ <= piecTopZ)
+                    if (solidBottomZ >= pieceBottomZ && solidTopZ <= pieceTopZ)
                     {
                         // A solid inside one band is added uncut. A solid spanning several bands
                         // reaches the else branch once per band and gives one clipped part each.
@@ -150,10 +150,10 @@ public static class ModelSlicer
                             var clipper = CastellatedGenerator.CreateBox(
                                 modelBounds.Min.X - horizontalExpansion,
                                 modelBounds.Min.Y - horizontalExpansion,
-                                piecBottomZ,
+                                pieceBottomZ,
                                 modelBounds.Max.X + horizontalExpansion,
                                 modelBounds.Max.Y + horizontalExpansion,
-                                piecTopZ);
+                                pieceTopZ);
 
                             if (clipper != null)
                             {
@@ -211,7 +211,7 @@ public static class ModelSlicer
 
                                 if (meshSoup != null)
                                 {
-                                    var clipped = MeshSlicer.SliceByZRange(meshSoup, piecBottomZ, piecTopZ);
+                                    var clipped = MeshSlicer.SliceByZRange(meshSoup, pieceBottomZ, pieceTopZ);
                                     if (clipped != null)
                                     {
                                         pieces[pieceIdx].AddMeshSoup(category, clipped);
