@@ -270,16 +270,14 @@ public static class ModelSlicer
         double bedDepthMm,
         double bedHeightMm)
     {
-        const double feetToMm = 304.8;
-
         foreach (var piece in pieces)
         {
             // Every piece gets the whole model's scaled plan width and depth but its own band
             // height; 304.8 converts feet to millimetres. Example: a 50 ft wide model at a factor
             // of 1/96 prints 50 × 304.8 / 96 = 158.75 mm wide.
-            piece.PrintWidthMm = (modelBounds.Max.X - modelBounds.Min.X) * feetToMm * scaleFactor;
-            piece.PrintDepthMm = (modelBounds.Max.Y - modelBounds.Min.Y) * feetToMm * scaleFactor;
-            piece.PrintHeightMm = (piece.TopElevationFeet - piece.BottomElevationFeet) * feetToMm * scaleFactor;
+            piece.PrintWidthMm = (modelBounds.Max.X - modelBounds.Min.X) * ScaleCalculator.FeetToMm * scaleFactor;
+            piece.PrintDepthMm = (modelBounds.Max.Y - modelBounds.Min.Y) * ScaleCalculator.FeetToMm * scaleFactor;
+            piece.PrintHeightMm = (piece.TopElevationFeet - piece.BottomElevationFeet) * ScaleCalculator.FeetToMm * scaleFactor;
             piece.FitsOnBed = piece.PrintWidthMm <= bedWidthMm &&
                              piece.PrintDepthMm <= bedDepthMm &&
                              piece.PrintHeightMm <= bedHeightMm;

@@ -60,10 +60,9 @@ public static class ScaleCalculator
         double depthFeet = modelBounds.Max.Y - modelBounds.Min.Y;
         double heightFeet = modelBounds.Max.Z - modelBounds.Min.Z;
 
-        const double feetToMm = 304.8;
-        double widthMm = widthFeet * feetToMm;
-        double depthMm = depthFeet * feetToMm;
-        double heightMm = heightFeet * feetToMm;
+        double widthMm = widthFeet * FeetToMm;
+        double depthMm = depthFeet * FeetToMm;
+        double heightMm = heightFeet * FeetToMm;
 
         var result = new List<ScaleDefinition>();
         foreach (var (name, factor) in Scales)

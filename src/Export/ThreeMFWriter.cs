@@ -226,8 +226,6 @@ public static class ThreeMFWriter
         var objectIds = new List<int>();
         // One foot is exactly 304.8 mm; coordinates become millimetres and are then multiplied by
         // scale, so 10 ft at scale 0.1 becomes 304.8 mm.
-        double feetToMm = 304.8;
-
         for (int pindex = 0; pindex < categories.Count; pindex++)
         {
             var (categoryName, solids) = categories[pindex];
@@ -251,7 +249,7 @@ public static class ThreeMFWriter
                 : minThicknessMm;
 
             int id = WriteCategoryObject(writer, solids, objectName, nextObjectId,
-                BaseMaterialsId, pindex, scale, feetToMm, zOffsetFeet, cleanMesh, cleanupReports, catMinThick,
+                BaseMaterialsId, pindex, scale, SyvaRio.Core.ScaleCalculator.FeetToMm, zOffsetFeet, cleanMesh, cleanupReports, catMinThick,
                 rawMeshes, preTriangulated);
 
             // A return of -1 means the category had no geometry; its base entry stays, but it gets

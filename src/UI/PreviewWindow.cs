@@ -886,9 +886,9 @@ namespace SyvaRio.UI
             double modelWidthFt  = _modelBounds.Max.X - _modelBounds.Min.X;
             double modelDepthFt  = _modelBounds.Max.Y - _modelBounds.Min.Y;
             double modelHeightFt = _modelBounds.Max.Z - _modelBounds.Min.Z;
-            double printW = modelWidthFt  * factor * 304.8;
-            double printD = modelDepthFt  * factor * 304.8;
-            double printH = modelHeightFt * factor * 304.8;
+            double printW = modelWidthFt  * factor * ScaleCalculator.FeetToMm;
+            double printD = modelDepthFt  * factor * ScaleCalculator.FeetToMm;
+            double printH = modelHeightFt * factor * ScaleCalculator.FeetToMm;
 
             // A custom scale is checked against all three bed dimensions.
             bool fits = printW <= _settings.BedWidthMm && printD <= _settings.BedDepthMm && printH <= _settings.BedHeightMm;
@@ -992,9 +992,9 @@ namespace SyvaRio.UI
 
             // Feet times 304.8 gives millimetres, which the scale factor then shrinks; these
             // values match the dimensions shown in the scale rows.
-            double w = (_modelBounds.Max.X - _modelBounds.Min.X) * 304.8 * opt.Factor;
-            double d = (_modelBounds.Max.Y - _modelBounds.Min.Y) * 304.8 * opt.Factor;
-            double h = (_modelBounds.Max.Z - _modelBounds.Min.Z) * 304.8 * opt.Factor;
+            double w = (_modelBounds.Max.X - _modelBounds.Min.X) * ScaleCalculator.FeetToMm * opt.Factor;
+            double d = (_modelBounds.Max.Y - _modelBounds.Min.Y) * ScaleCalculator.FeetToMm * opt.Factor;
+            double h = (_modelBounds.Max.Z - _modelBounds.Min.Z) * ScaleCalculator.FeetToMm * opt.Factor;
             PrintDimsText.Text = $"Print: {w:F0} × {d:F0} × {h:F0} mm";
 
             UpdateBedOutline();
@@ -1208,7 +1208,7 @@ namespace SyvaRio.UI
                 AddWarning(msg);
             }
 
-            double scaleFtToMm = _scaleFactor * 304.8;
+            double scaleFtToMm = _scaleFactor * ScaleCalculator.FeetToMm;
             _modelHeightMm = (_modelBounds.Max.Z - _modelBounds.Min.Z) * scaleFtToMm;
 
             foreach (var piece in pieces)
@@ -1351,7 +1351,6 @@ namespace SyvaRio.UI
             // constructor.
             if (!InflationEnabled) return;
 
-            const double FtToMm = 304.8;
             var minThickness = EffectiveMinThicknessMm;
             if (minThickness <= 0) return;
 
@@ -1367,7 +1366,7 @@ namespace SyvaRio.UI
                 // The scale and the feet-to-millimetre factor are passed so thicknesses are
                 // compared in printed millimetres. Each returned record carries an original
                 // thickness and a Ratio.
-                var records = Export.MeshConverter.AnalyzePrintability(solids, _scaleFactor, FtToMm, minThickness);
+                var records = Export.MeshConverter.AnalyzePrintability(solids, _scaleFactor, ScaleCalculator.FeetToMm, minThickness);
                 if (records.Count == 0) continue;
 
                 totalThin += records.Count;
@@ -1539,7 +1538,7 @@ namespace SyvaRio.UI
                 // _levels and the combo items are index-aligned because PopulateLevelDropdown adds
                 // one item per level in order.
                 var (name, z) = _levels[LevelCombo.SelectedIndex];
-                var def = SlicePlanner.CreateSliceFromLevel(name, z, offsetFeet: 4.0, joint: GetSelectedJointMode());
+                var def = SlicePlanner.CreateSliceFromLevel(name, z, offsetFeet: SlicePlanner.DefaultOffsetFeet, joint: GetSelectedJointMode());
                 AddSlice(def);
             }
             else
@@ -1550,7 +1549,7 @@ namespace SyvaRio.UI
                 var match = _levels.FirstOrDefault(l => l.Name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
                 if (match.Name != null)
                 {
-                    var def = SlicePlanner.CreateSliceFromLevel(match.Name, match.Z, offsetFeet: 4.0, joint: GetSelectedJointMode());
+                    var def = SlicePlanner.CreateSliceFromLevel(match.Name, match.Z, offsetFeet: SlicePlanner.DefaultOffsetFeet, joint: GetSelectedJointMode());
                     AddSlice(def);
                 }
                 else if (double.TryParse(text, out double height))
@@ -1653,7 +1652,7 @@ namespace SyvaRio.UI
                 Viewport.Children.Remove(visual);
             _slicePlaneVisuals.Clear();
 
-            double scaleFtToMm = _scaleFactor * 304.8;
+            double scaleFtToMm = _scaleFactor * ScaleCalculator.FeetToMm;
             double viewWidthMm = (_modelBounds.Max.X - _modelBounds.Min.X) * scaleFtToMm;
             double viewDepthMm = (_modelBounds.Max.Y - _modelBounds.Min.Y) * scaleFtToMm;
             double pad = 5;
@@ -1721,9 +1720,8 @@ namespace SyvaRio.UI
             double halfD = bedD / 2.0;
 
             // Model print dimensions in mm after scale
-            double FT_TO_MM = 304.8;
-            double printW = (_modelBounds.Max.X - _modelBounds.Min.X) * FT_TO_MM * _scaleFactor;
-            double printD = (_modelBounds.Max.Y - _modelBounds.Min.Y) * FT_TO_MM * _scaleFactor;
+            double printW = (_modelBounds.Max.X - _modelBounds.Min.X) * ScaleCalculator.FeetToMm * _scaleFactor;
+            double printD = (_modelBounds.Max.Y - _modelBounds.Min.Y) * ScaleCalculator.FeetToMm * _scaleFactor;
 
             // Fit is judged on width and depth only. A 50 × 30 ft footprint at 1:100 prints 152.4
             // × 91.4 mm and fits a 256 × 256 bed, so the outline turns green.

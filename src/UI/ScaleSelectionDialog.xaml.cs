@@ -7,6 +7,7 @@
  * before DialogResult becomes true, so callers should read them only after ShowDialog returns
  * true.
  */
+using SyvaRio.Core;
 using SyvaRio.Export;
 using SyvaRio.Models;
 using System.Windows;
@@ -54,7 +55,7 @@ public partial class ScaleSelectionDialog : Window
 
         // 304.8 is millimetres per foot, so a 50 ft width shows as 50.0' and 15240mm.
         ModelInfoText.Text = $"Model: {modelWidthFt:F1}' × {modelDepthFt:F1}' × {modelHeightFt:F1}'  " +
-                             $"({modelWidthFt * 304.8:F0} × {modelDepthFt * 304.8:F0} × {modelHeightFt * 304.8:F0}mm)";
+                             $"({modelWidthFt * ScaleCalculator.FeetToMm:F0} × {modelDepthFt * ScaleCalculator.FeetToMm:F0} × {modelHeightFt * ScaleCalculator.FeetToMm:F0}mm)";
         PrinterInfoText.Text = $"Printer: {settings.PrinterName} — {settings.BedWidthMm}×{settings.BedDepthMm}×{settings.BedHeightMm}mm";
 
         int largestFitIndex = -1;
@@ -94,9 +95,9 @@ public partial class ScaleSelectionDialog : Window
         var factor = ParseCustomScale(CustomInput.Text);
         if (factor > 0)
         {
-            var w = _modelWidthFt * 304.8 * factor;
-            var d = _modelDepthFt * 304.8 * factor;
-            var h = _modelHeightFt * 304.8 * factor;
+            var w = _modelWidthFt * ScaleCalculator.FeetToMm * factor;
+            var d = _modelDepthFt * ScaleCalculator.FeetToMm * factor;
+            var h = _modelHeightFt * ScaleCalculator.FeetToMm * factor;
             var fits = w <= _settings.BedWidthMm && d <= _settings.BedDepthMm && h <= _settings.BedHeightMm;
             UpdatePrintDims(w, d, h, fits);
         }

@@ -47,8 +47,6 @@ public static class ViewportHelper
         int vertexOffset = 0;
         // Revit coordinates are in feet; 304.8 converts them to millimetres before the print scale
         // is applied.
-        double feetToMm = 304.8;
-
         foreach (var solid in solids)
         {
             // Skips null solids and those under 0.0001 cubic feet, which have no body worth
@@ -66,9 +64,9 @@ public static class ViewportHelper
                 {
                     // X and Y are centred on midX and midY and Z is lifted so minZ sits at zero;
                     // with scale 0.01, a point 10 ft above minZ lands at 30.48 mm.
-                    double x = (v.X - midX) * feetToMm * scale;
-                    double y = (v.Y - midY) * feetToMm * scale;
-                    double z = (v.Z - minZ) * feetToMm * scale;
+                    double x = (v.X - midX) * ScaleCalculator.FeetToMm * scale;
+                    double y = (v.Y - midY) * ScaleCalculator.FeetToMm * scale;
+                    double z = (v.Z - minZ) * ScaleCalculator.FeetToMm * scale;
                     positions.Add(new Point3D(x, y, z));
                 }
 
@@ -96,9 +94,9 @@ public static class ViewportHelper
 
                 foreach (var v in rawMesh.Vertices)
                 {
-                    double x = (v.X - midX) * feetToMm * scale;
-                    double y = (v.Y - midY) * feetToMm * scale;
-                    double z = (v.Z - minZ) * feetToMm * scale;
+                    double x = (v.X - midX) * ScaleCalculator.FeetToMm * scale;
+                    double y = (v.Y - midY) * ScaleCalculator.FeetToMm * scale;
+                    double z = (v.Z - minZ) * ScaleCalculator.FeetToMm * scale;
                     positions.Add(new Point3D(x, y, z));
                 }
 
@@ -124,9 +122,9 @@ public static class ViewportHelper
 
                 foreach (var (vx, vy, vz) in soup.Vertices)
                 {
-                    double x = (vx - midX) * feetToMm * scale;
-                    double y = (vy - midY) * feetToMm * scale;
-                    double z = (vz - minZ) * feetToMm * scale;
+                    double x = (vx - midX) * ScaleCalculator.FeetToMm * scale;
+                    double y = (vy - midY) * ScaleCalculator.FeetToMm * scale;
+                    double z = (vz - minZ) * ScaleCalculator.FeetToMm * scale;
                     positions.Add(new Point3D(x, y, z));
                 }
 
