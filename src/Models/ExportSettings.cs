@@ -8,6 +8,7 @@
  * 300 × 320 × 325 mm.
  */
 using Autodesk.Revit.DB;
+using SyvaRio.Core;
 
 namespace SyvaRio.Models;
 
@@ -106,11 +107,11 @@ public class ExportSettings
     // -----------------------------------------------------------------
 
     /// <summary>Built piece X dimension per bed (mm).</summary>
-    public double BedWidthMm { get; set; } = 300;
+    public double BedWidthMm { get; set; } = ScaleCalculator.DefaultBedWidthMm;
 
     /// <summary>Built piece Y dimension per bed (mm).</summary>
-    public double BedDepthMm { get; set; } = 320;
+    public double BedDepthMm { get; set; } = ScaleCalculator.DefaultBedDepthMm;
 
     /// <summary>Built piece Z dimension per bed (mm).</summary>
-    public double BedHeightMm { get; set; } = 325;
+    public double BedHeightMm { get; set; } = ScaleCalculator.DefaultBedHeightMm;
 }

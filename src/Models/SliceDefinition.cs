@@ -1,3 +1,5 @@
+using SyvaRio.Core;
+
 namespace SyvaRio.Models;
 
 /// <summary>
@@ -25,7 +27,7 @@ public class SliceDefinition
     /// Distance from the top of the model where the cut is placed, in
     /// feet. Default is 4 ft.
     /// </summary>
-    public double OffsetFeet { get; set; } = 4.0;
+    public double OffsetFeet { get; set; } = SlicePlanner.DefaultOffsetFeet;
 
     /// <summary>
     /// Absolute Z of the single cut plane in feet, in the source model's
